@@ -1,6 +1,4 @@
 using Reloaded.Hooks.Definitions;
-using Reloaded.Hooks.Definitions.X64;
-using Reloaded.Hooks.Definitions.X86;
 using Reloaded.Mod.Interfaces;
 using Reloaded.Mod.Interfaces.Internal;
 using RNSReloaded.Interfaces;
@@ -11,13 +9,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Color = System.Drawing.Color;
-using static Reloaded.Hooks.Definitions.X64.FunctionAttribute;
 
 namespace RNSReloaded.HostDT;
 
@@ -177,6 +175,32 @@ public partial class Mod : IMod, IModV1, IModV2
         config = (Config.Config)newConfig;
     }
 
+    /// <summary>
+    /// The start the loader calls: takes the loader's logger and controllers, reads the settings
+    /// from the mod's config folder, hands them to the modifiers and waits for the game to be ready.
+    /// </summary>
+    public void StartEx(IModLoaderV1 loaderApi, IModConfigV1 modConfig)
+    {
+        logger = loaderApi.GetLogger();
+        loaderApi.GetController<IReloadedHooks>().TryGetTarget(out hooks);
+        loaderApi.GetController<IRNSReloaded>().TryGetTarget(out rnsReloaded);
+
+        configurator = new Config.Configurator();
+        configurator.SetConfigDirectory(loaderApi.GetModConfigDirectory(modConfig.ModId));
+        config = configurator.GetConfiguration<Config.Config>(0);
+        config.ConfigurationUpdated += ConfigurationUpdated;
+
+        speed = config.StartSpeed;
+        zoom = config.StartZoom;
+        if (config.ChaoticWeather) chaos = 1;
+        if (config.SoloTogether) soloTogether = config.SoloTogetherChance;
+        if (config.ExtraMechanicsEnable) bulletHell = config.ExtraMechanics * 250;
+        if (config.EnemyHpEnable) hpMult = config.EnemyHpChange;
+        if (config.ChainingEnable) chain = config.ChainingAmount;
+
+        rnsReloaded.OnReady += Ready;
+    }
+
 
     private unsafe RValue* clientOwnId;
     private int getRandInt()
@@ -237,6 +261,12 @@ public partial class Mod : IMod, IModV1, IModV2
         rnsReloaded.addScriptHook("screnc_data_pattern", extraEncDetour, ref extraEncHook);
 
         rnsReloaded.addScriptHook("scr_lang_string", langStringDetour, ref langStringHook);
+
+        rnsReloaded.addScriptHook("bpatt_var", BpattVarDetour, ref bpattVarHook);
+
+        rnsReloaded.addScriptHook("bpatt_var_reset", BpattVarResetDetour, ref bpattVarResetHook);
+
+        rnsReloaded.addScriptHook("bpatt_add", BpattAddDetour, ref bpattAddHook);
 
     }
     /// <summary>
@@ -405,6 +435,31 @@ public partial class Mod : IMod, IModV1, IModV2
     }
 
     /// <summary>
+    /// The first bp_nothing of a round ends its start: from the second encounter of a run on the
+    /// factors take their change per round, then they are applied to the round.
+    /// </summary>
+    private unsafe RValue* BpNothingDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        if (isStartingCombat)
+        {
+            isStartingCombat = false;
+            encounter++;
+            if (encounter > 1)
+            {
+                speed += config.SpeedChange;
+                zoom += config.ZoomChange;
+            }
+            setSpeed(self, other);
+            if (chaos == 0 && zoom != 1)
+            {
+                setZoom(self, other);
+            }
+        }
+        returnValue = nothingHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        return returnValue;
+    }
+
+    /// <summary>
     /// Rescales the zoom the game just set by the configured factor. Skipped while chaos is active
     /// and when the factor is 1.
     /// </summary>
@@ -446,12 +501,118 @@ public partial class Mod : IMod, IModV1, IModV2
         return returnValue;
     }
 
+    /// <summary>
+    /// The faceoff slows the game down. When it ends, after its spawnDelay, the game returns to
+    /// normal speed times the factor.
+    /// </summary>
+    private unsafe RValue* MerranSlowDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        returnValue = merranSlowHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        setSpeed(self, other, 1.0, LocalVar("spawnDelay").ToInt(3000));
+        return returnValue;
+    }
+
+    /// <summary>
+    /// Argument 0 is the health the game sets for the pattern.
+    /// </summary>
+    private unsafe RValue* enemyHpDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        *argv[0] = (double)*argv[0] * hpMult;
+        returnValue = enemyHpHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        return returnValue;
+    }
+
     private unsafe RValue* GameRestartDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
     {
         restarting = false;
         counter = 300;
         returnValue = gameRestartHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
         chatHook.Enable();
+        return returnValue;
+    }
+
+    /// <summary>
+    /// Argument 0 is the message, argument 1 the sender's player id, 0 for the host. "!set" shows
+    /// the changed settings, "!set NAME VALUE" changes the one that CurrentString shows as NAME.
+    /// </summary>
+    private unsafe RValue* ChatDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        returnValue = chatHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        string[] words = readAsUtf8(argv[0]->ToString()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0 || words[0] != "!set") return returnValue;
+        if ((int)*argv[1] != 0 && !config.AllowClientSettings)
+        {
+            systemPrint(self, other, rnsReloaded, "Only the host can change settings.");
+            return returnValue;
+        }
+        if (words.Length > 1)
+        {
+            double value = 0;
+            bool isNumber = words.Length == 3 && double.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            switch (isNumber ? words[1].ToLower() : "")
+            {
+                case "chaos": chaos = (int)value; break;
+                case "speed": speed = value; break;
+                case "zoom": changeZoom(self, other, value); break;
+                case "winds": winds = value; break;
+                case "grav": grav = value; break;
+                case "chain": chain = (int)value; break;
+                case "heavy": heavy = (int)value; break;
+                case "bh": bulletHell = (int)(value * 250); break;
+                case "st": soloTogether = value; break;
+                case "hp": hpMult = value; break;
+                default:
+                    systemPrint(self, other, rnsReloaded, "Use !set NAME VALUE, NAME one of Chaos, Speed, Zoom, Winds, Grav, Chain, Heavy, bh, ST, HP.");
+                    return returnValue;
+            }
+        }
+        printCurrent(self, other, rnsReloaded);
+        return returnValue;
+    }
+
+    /// <summary>
+    /// Runs every frame for every player. The host-only hooks follow this player's role, and a
+    /// restart waits its count of frames.
+    /// </summary>
+    private unsafe RValue* GameframeDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        returnValue = gameframeHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        if (clientOwnId == null)
+        {
+            clientOwnId = rnsReloaded.FindGlobalValue("clientOwnId");
+        }
+        if (hostHooksEnabled != isHost)
+        {
+            toggleHostHooks(isHost);
+        }
+        if (restarting && --counter == 0)
+        {
+            RestartGame();
+        }
+        return returnValue;
+    }
+
+    /// <summary>
+    /// At the end of a run the factors go back to their start values. A run that ended in its first
+    /// room is given up by itself, with chat paused until the return to the lobby.
+    /// </summary>
+    private unsafe RValue* GameOverDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        returnValue = gameOverHoook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        speed = config.StartSpeed;
+        zoom = config.StartZoom;
+        if (InfirstRoom())
+        {
+            restarting = true;
+            chatHook.Disable();
+        }
+        return returnValue;
+    }
+
+    private unsafe RValue* langStringDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        returnValue = langStringHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        LogDebug($"{*argv[0]}: {readAsUtf8(returnValue->ToString())}");
         return returnValue;
     }
 
@@ -520,7 +681,7 @@ public partial class Mod : IMod, IModV1, IModV2
         // and the pattern at 4. Last() throws if no sp or mp entry has been started yet.
         RValue pattern = *argv[4];
         bool isMp = (bool)*argv[2];
-        int wilds = (Int32)*argv[3];
+        int wilds = (int)*argv[3];
         if (isMp)
         {
             mpPatterns.Last()[wilds] = pattern;
@@ -530,6 +691,27 @@ public partial class Mod : IMod, IModV1, IModV2
             spPatterns.Last()[wilds] = pattern;
         }
         returnValue = extraEncHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        return returnValue;
+    }
+
+    /// <summary>
+    /// The game's name and value pairs are mirrored into bpatt_var_local. Calls of the mod's own
+    /// pass once without it.
+    /// </summary>
+    private unsafe RValue* BpattVarDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        if (imSettingVar)
+        {
+            imSettingVar = false;
+        }
+        else
+        {
+            for (int i = 0; i + 1 < argc; i += 2)
+            {
+                bpatt_var_local[argv[i]->ToString()] = *argv[i + 1];
+            }
+        }
+        returnValue = bpattVarHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
         return returnValue;
     }
 
@@ -586,6 +768,9 @@ public partial class Mod : IMod, IModV1, IModV2
             returnValue = bpattAddHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
             return returnValue;
         }
+        // A chance of bulletHell in 1000, rolled from the map-seeded random so every player rolls
+        // alike.
+        if (getRandInt() % 1000 < bulletHell)
         {
             // Script ids are offset by 100000 from the index GetScriptData takes.
             int mech = (int)*argv[0];

@@ -1,4 +1,3 @@
-using Reloaded.Mod.Interfaces.Structs;
 using System.ComponentModel;
 using RNSReloaded.Interfaces;
 using System.Text.Json;
