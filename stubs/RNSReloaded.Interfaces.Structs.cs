@@ -6,14 +6,14 @@ using System.Runtime.InteropServices;
 
 namespace RNSReloaded.Interfaces.Structs;
 
-public enum RValueKind { Undefined, Real, String, Array, Object }
-
 /// <summary>
 /// A game value: a number, a string (an interned handle, so equal strings are equal values), an
 /// array in native memory or an instance.
 /// </summary>
 public unsafe struct RValue : IEquatable<RValue>
 {
+    private enum RValueKind { Undefined, Real, String, Array, Object }
+
     private static readonly List<string> strings = new();
     private static readonly Dictionary<string, int> stringHandles = new();
 

@@ -38,13 +38,10 @@ public class Configurable<TParentType> : IUpdatableConfigurable where TParentTyp
     public static TParentType FromFile(string filePath, object defaultConfiguration)
     {
         var config = Read(filePath);
-        if (config == null)
-        {
-            config = (TParentType)defaultConfiguration;
-            config.filePath = filePath;
-            config.Save();
-        }
+        bool unreadable = config == null;
+        config ??= (TParentType)defaultConfiguration;
         config.filePath = filePath;
+        if (unreadable) config.Save();
         config.watcher = new FileSystemWatcher(Path.GetDirectoryName(filePath), Path.GetFileName(filePath));
         config.watcher.Changed += config.OnChanged;
         config.watcher.EnableRaisingEvents = true;
