@@ -358,7 +358,7 @@ public partial class Mod : IMod, IModV1, IModV2
                     // Seeded from the map seed and the hallway position, so the same node in the
                     // same run always makes the same swap choice, and every player running the
                     // same seed gets the same result.
-                    Random random = new System.Random(HashCode.Combine(seed, currentPos, posX));
+                    Random random = new System.Random(unchecked((seed * 31 + currentPos) * 31 + posX));
 
                     double choice = random.NextDouble();
                     LogDebug($"DEBUG: rng st rolled, got comparison: {choice} < {soloTogether}");
@@ -637,6 +637,8 @@ public partial class Mod : IMod, IModV1, IModV2
         if (spPatterns.Count != mpPatterns.Count)
         {
             logger.PrintMessage($"Got different amounts of sp and mp patterns! sp {spPatterns.Count} != mp {mpPatterns.Count}", Color.Red);
+            spPatterns = new List<List<RValue>>();
+            mpPatterns = new List<List<RValue>>();
             return returnValue;
         }
 
@@ -1196,7 +1198,7 @@ public partial class Mod : IMod, IModV1, IModV2
                 RValue[] extra = [];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("eraseDelay").Value,
-                (Int32)LocalVar("spawnDelay")
+                LocalVar("spawnDelay").ToInt(3000)
                  ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("spawnDelay").Value,
@@ -1233,7 +1235,7 @@ public partial class Mod : IMod, IModV1, IModV2
                 RValue[] extra = [];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("eraseDelay").Value,
-                (Int32)LocalVar("spawnDelay")
+                LocalVar("spawnDelay").ToInt(3000)
                  ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("spawnDelay").Value,
@@ -1270,7 +1272,7 @@ public partial class Mod : IMod, IModV1, IModV2
                     Console.WriteLine("delaying");
                     extra = [.. extra,
                         rnsReloaded.utils.CreateString("spawnDelay").Value,
-                        (Int32)LocalVar("spawnDelay")+750
+                        LocalVar("spawnDelay").ToInt(3000)+750
                         ];
                     // Not guarded by imSettingVar, and it is not followed by a reset. The changed
                     // spawnDelay then carries into the vanilla mechanic added below.

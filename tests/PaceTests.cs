@@ -54,6 +54,9 @@ public unsafe class PaceTests
             var mod = new Started($$"""{"SoloTogether": true, "SoloTogetherChance": {{chance}}}""");
             mod.Game.Players = 2;
             mod.Run("scr_encounter_internal_data");
+            // An encounter with a solo pattern and no team one must not spoil the next.
+            mod.Run("screnc_data_pattern_sp", 0, 0, mod.Id("bp_other"));
+            mod.Run("screnc_data_set");
             mod.Run("screnc_data_pattern_sp", 0, 0, mod.Id("bp_solo"));
             mod.Run("screnc_data_pattern_mp", 0, 0, mod.Id("bp_team"));
             mod.Run("screnc_data_set");
