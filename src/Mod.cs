@@ -86,7 +86,7 @@ public partial class Mod : IMod, IModV1, IModV2
     private IHook<ScriptDelegate> bpattAddHook;
     private IHook<ScriptDelegate> chatHook;
     private IHook<ScriptDelegate> zoomHook;
-    private IHook<ScriptDelegate> gameOverHoook;
+    private IHook<ScriptDelegate> gameOverHook;
     private IHook<ScriptDelegate> gameRestartHook;
     private IHook<ScriptDelegate> addPatternHook;
     private IHook<ScriptDelegate> bpswMultiHook;
@@ -246,7 +246,7 @@ public partial class Mod : IMod, IModV1, IModV2
 
         rnsReloaded.addScriptHook("scr_runmenu_victory_returnhost", GameRestartDetour, ref gameRestartHook);
 
-        rnsReloaded.addScriptHook("scr_runmenu_victorydefeat_returnbuttons", GameOverDetour, ref gameOverHoook);
+        rnsReloaded.addScriptHook("scr_runmenu_victorydefeat_returnbuttons", GameOverDetour, ref gameOverHook);
 
         rnsReloaded.addScriptHook("scr_hallwayprogress_choose_halls", MakeRandomDetour, ref randomHook);
 
@@ -598,7 +598,7 @@ public partial class Mod : IMod, IModV1, IModV2
     /// </summary>
     private unsafe RValue* GameOverDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
     {
-        returnValue = gameOverHoook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
+        returnValue = gameOverHook.OriginalFunction.Invoke(self, other, returnValue, argc, argv);
         speed = config.StartSpeed;
         zoom = config.StartZoom;
         if (InfirstRoom())
@@ -1377,7 +1377,7 @@ public partial class Mod : IMod, IModV1, IModV2
         {
             chatHook.Enable();
             zoomHook.Enable();
-            gameOverHoook.Enable();
+            gameOverHook.Enable();
             addPatternHook.Enable();
             randomHook.Enable();
             merranSlowHook.Enable();
@@ -1391,7 +1391,7 @@ public partial class Mod : IMod, IModV1, IModV2
         {
             chatHook.Disable();
             zoomHook.Disable();
-            gameOverHoook.Disable();
+            gameOverHook.Disable();
             addPatternHook.Disable();
             randomHook.Disable();
             merranSlowHook.Disable();
