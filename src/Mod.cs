@@ -329,27 +329,24 @@ public partial class Mod : IMod, IModV1, IModV2
             {
                 if (soloTogether < 1)
                 {
-                    // The variable names are crossed: posX takes the blocker's currentPos and
-                    // currentPos takes its hallwayPos. Both feed the seed, so renaming them
-                    // changes every roll.
-                    int posX = 0;
                     int currentPos = 0;
+                    int hallwayPos = 0;
                     foreach (var layer in rnsReloaded.GetCurrentRoom()->Layers)
                     {
                         if (layer->GetName() != "RunMenu_Blocker") continue;
                         foreach (var x in layer->GetInstances())
                         {
-                            RValue val = x;
-                            foreach (var key in rnsReloaded.GetStructKeys(&val))
+                            RValue instance = x;
+                            foreach (var key in rnsReloaded.GetStructKeys(&instance))
                             {
-                                var val2 = rnsReloaded.FindValue(val.Object, key);
+                                var value = rnsReloaded.FindValue(instance.Object, key);
                                 if (key == "currentPos")
                                 {
-                                    posX = val2->ToInt();
+                                    currentPos = value->ToInt();
                                 }
                                 if (key == "hallwayPos")
                                 {
-                                    currentPos = val2->ToInt();
+                                    hallwayPos = value->ToInt();
                                 }
                             }
                         }
@@ -358,7 +355,7 @@ public partial class Mod : IMod, IModV1, IModV2
                     // Seeded from the map seed and the hallway position, so the same node in the
                     // same run always makes the same swap choice, and every player running the
                     // same seed gets the same result.
-                    Random random = new System.Random(unchecked((seed * 31 + currentPos) * 31 + posX));
+                    Random random = new System.Random(unchecked((seed * 31 + hallwayPos) * 31 + currentPos));
 
                     double choice = random.NextDouble();
                     LogDebug($"DEBUG: rng st rolled, got comparison: {choice} < {soloTogether}");
@@ -1514,7 +1511,7 @@ public partial class Mod : IMod, IModV1, IModV2
     unsafe private bool InfirstRoom()
     {
 
-        RValue posX = new RValue();
+        RValue currentPos = new RValue();
         RValue stageKey = new RValue();
         foreach (var layer in rnsReloaded.GetCurrentRoom()->Layers)
         {
@@ -1529,22 +1526,22 @@ public partial class Mod : IMod, IModV1, IModV2
             if (layerName != "RunMenu_Blocker") continue;
             foreach (var x in layer->GetInstances())
             {
-                RValue val = x;
-                foreach (var key in rnsReloaded.GetStructKeys(&val))
+                RValue instance = x;
+                foreach (var key in rnsReloaded.GetStructKeys(&instance))
                 {
-                    var val2 = rnsReloaded.FindValue(val.Object, key);
+                    var value = rnsReloaded.FindValue(instance.Object, key);
                     if (key == "currentPos")
                     {
-                        posX = *val2;
+                        currentPos = *value;
                     }
                     if (key == "stageKey")
                     {
-                        stageKey = *val2;
+                        stageKey = *value;
                     }
                 }
             }
         }
-        return (posX.ToString() == "-1" || posX.ToString() == "0") && (stageKey.ToString() == "1" || stageKey.ToString() == "9");
+        return (currentPos.ToString() == "-1" || currentPos.ToString() == "0") && (stageKey.ToString() == "1" || stageKey.ToString() == "9");
     }
 
     private unsafe void RestartGame()
