@@ -774,7 +774,7 @@ public partial class Mod : IMod, IModV1, IModV2
             // Script ids are offset by 100000 from the index GetScriptData takes.
             int mech = (int)*argv[0];
             int pattern = (int)*rnsReloaded.FindValue(self, "actionScript");
-            Console.WriteLine(Marshal.PtrToStringAnsi((IntPtr)(*rnsReloaded.GetScriptData((int)*rnsReloaded.FindValue(self, "actionScript") - 100000)).Functions->Name));
+            Console.WriteLine(Marshal.PtrToStringAnsi((IntPtr)(*rnsReloaded.GetScriptData(pattern - 100000)).Functions->Name));
 
             Console.WriteLine(Marshal.PtrToStringAnsi((IntPtr)(*rnsReloaded.GetScriptData(mech-100000)).Functions->Name));
             Console.WriteLine();
@@ -795,7 +795,6 @@ public partial class Mod : IMod, IModV1, IModV2
                 }
                 if (!fan)
                 {
-                    fan = false;
                     extra = [
                         .. extra,
                         rnsReloaded.utils.CreateString("radius").Value,
@@ -869,7 +868,7 @@ public partial class Mod : IMod, IModV1, IModV2
                 ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("radius").Value,
-                (RValue)(LocalVar("radius").ToInt(150) / 1.5)
+                LocalVar("radius").ToInt(150) / 1.5
                 ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("warnMsg").Value,
@@ -889,20 +888,20 @@ public partial class Mod : IMod, IModV1, IModV2
             else if (mech == rnsReloaded.ScriptFindId("bp_colormatch2"))
             {
                 RValue[] extra = [];
-                var val = new System.Random().Next(2);
+                var shouldMove = new System.Random().Next(2);
                 int offset = 0;
                 if (pattern == rnsReloaded.ScriptFindId("bp_frog_idol1_pt4"))
                 {
-                    val = 1;
+                    shouldMove = 1;
                     offset = 750;
                 }
                 extra = [.. extra,
                     rnsReloaded.utils.CreateString("shouldMove").Value,
-                    val
+                    shouldMove
                     ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("spawnDelay").Value,
-                LocalVar("spawnDelay").ToInt(3000) + val * 300 - 300 + offset
+                LocalVar("spawnDelay").ToInt(3000) + shouldMove * 300 - 300 + offset
                 ];
                 extra = [.. extra,
                 rnsReloaded.utils.CreateString("radius").Value,
@@ -930,8 +929,8 @@ public partial class Mod : IMod, IModV1, IModV2
                 {
                     // Counts consecutive posX_i entries until one reads as 1, which is also the
                     // value given when the entry is missing.
-                    bool num = LocalVar("posX_" + numChecks.ToString()).ToInt(1) != 1;
-                    if (num)
+                    bool hasPosX = LocalVar("posX_" + numChecks.ToString()).ToInt(1) != 1;
+                    if (hasPosX)
                     {
                         numChecks++;
                         continue;
@@ -940,15 +939,15 @@ public partial class Mod : IMod, IModV1, IModV2
                 }
                 for (int i = 0; i < numChecks; i++)
                 {
-                    var val = new System.Random().Next(2);
+                    var shouldMove = new System.Random().Next(2);
                     RValue[] extra = [];
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("shouldMove").Value,
-                    val
+                    shouldMove
                     ];
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("spawnDelay").Value,
-                    LocalVar("spawnDelay").ToInt(3000) + val * 300 - 300 + LocalVar("timeBetween").ToInt(3000) * i
+                    LocalVar("spawnDelay").ToInt(3000) + shouldMove * 300 - 300 + LocalVar("timeBetween").ToInt(3000) * i
                     ];
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("radius").Value,
@@ -1005,8 +1004,8 @@ public partial class Mod : IMod, IModV1, IModV2
                 int count = 0;
                 while (true)
                 {
-                    bool num = LocalVar("posX_" + count.ToString()).ToInt(1) != 1;
-                    if (num)
+                    bool hasPosX = LocalVar("posX_" + count.ToString()).ToInt(1) != 1;
+                    if (hasPosX)
                     {
                         count++;
                         continue;
@@ -1017,10 +1016,10 @@ public partial class Mod : IMod, IModV1, IModV2
                 {
                     RValue[] extra = [];
                     // Between 1 and 3 cones. With integer division fanAngle is 35, 17 or 11.
-                    var x = new Random().Next(1, 4);
+                    var numCones = new Random().Next(1, 4);
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("fanAngle").Value,
-                    35 / x
+                    35 / numCones
                     ];
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("x").Value,
@@ -1032,13 +1031,13 @@ public partial class Mod : IMod, IModV1, IModV2
                     ];
                     extra = [.. extra,
                     rnsReloaded.utils.CreateString("numCones").Value,
-                    x
+                    numCones
                     ];
-                    for (int j = 0; j < x; j++)
+                    for (int j = 0; j < numCones; j++)
                     {
                         extra = [..extra,
                         rnsReloaded.utils.CreateString("rot_" + j.ToString()).Value,
-                        ((int)LocalVar("rot_"+i.ToString())+90+(j+1)*180/(x+1)+360) % 360
+                        ((int)LocalVar("rot_"+i.ToString())+90+(j+1)*180/(numCones+1)+360) % 360
                         ];
                     }
                     imSettingVar = true;
@@ -1125,7 +1124,7 @@ public partial class Mod : IMod, IModV1, IModV2
                   ];
                 imSettingVar = true;
                 rnsReloaded.ExecuteScript("bpatt_var", self, other, extra);
-                extra = ([rnsReloaded.ScriptFindId("bp_clockspot")]);
+                extra = [rnsReloaded.ScriptFindId("bp_clockspot")];
                 imAddingMech = true;
                 rnsReloaded.ExecuteScript("bpatt_add", self, other, extra);
                 imResettingVar = true;
@@ -1190,7 +1189,7 @@ public partial class Mod : IMod, IModV1, IModV2
             else if (mech == rnsReloaded.ScriptFindId("bp_bind_v"))
             {
                 // Gives either +1 or -1, so the teleport lands 400 units to one side or the other.
-                var wait0 = new Random().Next(0, 2) * -2 + 1;
+                var direction = new Random().Next(0, 2) * -2 + 1;
                 var offset = 400;
                 RValue[] extra = [];
                 extra = [.. extra,
@@ -1203,7 +1202,7 @@ public partial class Mod : IMod, IModV1, IModV2
                  ];
                 extra = [.. extra,
                  rnsReloaded.utils.CreateString("offX").Value,
-                 offset * wait0
+                 offset * direction
                  ];
                 extra = [.. extra,
                  rnsReloaded.utils.CreateString("offY").Value,
@@ -1227,7 +1226,7 @@ public partial class Mod : IMod, IModV1, IModV2
 
             else if (mech == rnsReloaded.ScriptFindId("bp_bind_h"))
             {
-                var wait1 = new Random().Next(0, 2) * -2 + 1;
+                var direction = new Random().Next(0, 2) * -2 + 1;
                 var offset = 400;
                 RValue[] extra = [];
                 extra = [.. extra,
@@ -1244,7 +1243,7 @@ public partial class Mod : IMod, IModV1, IModV2
                  ];
                 extra = [.. extra,
                  rnsReloaded.utils.CreateString("offY").Value,
-                 offset * wait1
+                 offset * direction
                  ];
 
 
