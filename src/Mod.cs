@@ -746,12 +746,12 @@ public partial class Mod : IMod, IModV1, IModV2
     /// </summary>
     private RValue[] LocalVarToArgs()
     {
-        RValue[] super = [];
+        RValue[] args = [];
         foreach (var item in bpatt_var_local)
         {
-            super = [..super, rnsReloaded.utils.CreateString(item.Key).Value, item.Value];
+            args = [..args, rnsReloaded.utils.CreateString(item.Key).Value, item.Value];
         }
-        return super;
+        return args;
     }
 
     /// <summary>
@@ -1336,7 +1336,7 @@ public partial class Mod : IMod, IModV1, IModV2
     /// </summary>
     private unsafe void setSpeed(CInstance* self, CInstance* other, double baseSpeed = 1.0, int? spawnDelay = null)
     {
-        RValue _self = (RValue)self;
+        RValue _self = self;
         LogDebug($"DEBUG: Changing speed to {baseSpeed} * {speed} in {*_self["actionScript"]}");
         if (spawnDelay != null)
         {
@@ -1353,7 +1353,6 @@ public partial class Mod : IMod, IModV1, IModV2
     /// </summary>
     private void toggleHostHooks(bool? host = null)
     {
-        bool val;
         if (host == null)
         {
             hostHooksEnabled = !hostHooksEnabled;
@@ -1362,14 +1361,13 @@ public partial class Mod : IMod, IModV1, IModV2
         {
             hostHooksEnabled = (bool)host;
         }
-        val = hostHooksEnabled;
-        var channel = "on";
-        if (val == false)
+        var state = "on";
+        if (!hostHooksEnabled)
         {
-            channel = "off";
+            state = "off";
         }
-        LogDebug("Turned host-only hooks " + channel, Color.Orange);
-        if (val == true)
+        LogDebug("Turned host-only hooks " + state, Color.Orange);
+        if (hostHooksEnabled)
         {
             chatHook.Enable();
             zoomHook.Enable();
@@ -1408,8 +1406,7 @@ public partial class Mod : IMod, IModV1, IModV2
         encounter = 0;
 
         RValue* seed = rnsReloaded.FindGlobalValue("mapSeed");
-        int val1 = (int)*seed;
-        random = new System.Random(val1);
+        random = new System.Random((int)*seed);
         ints = new int[50][];
 
         for (int y = 0; y < 50; y++)
@@ -1486,7 +1483,7 @@ public partial class Mod : IMod, IModV1, IModV2
         else
         {
             // Removes the trailing ", " left by the last entry.
-            text = text.Substring(0, text.Count() - 2);
+            text = text.Substring(0, text.Length - 2);
         }
         return text;
     }
@@ -1498,9 +1495,9 @@ public partial class Mod : IMod, IModV1, IModV2
         rnsReloaded.ExecuteScript("scr_chat_add_mesage_system", self, other, [rnsReloaded.utils.CreateString(text).Value]);
     }
 
-    unsafe private void systemPrint(CInstance* self, CInstance* other, IRNSReloaded rnsReloaded, string a)
+    unsafe private void systemPrint(CInstance* self, CInstance* other, IRNSReloaded rnsReloaded, string message)
     {
-        rnsReloaded.ExecuteScript("scr_chat_add_mesage_system", self, other, [rnsReloaded.utils.CreateString(a).Value]);
+        rnsReloaded.ExecuteScript("scr_chat_add_mesage_system", self, other, [rnsReloaded.utils.CreateString(message).Value]);
     }
 
     /// <summary>
@@ -1517,7 +1514,7 @@ public partial class Mod : IMod, IModV1, IModV2
             string layerName;
             // Layers can have no name pointer. Guarding it keeps PtrToStringAnsi from reading
             // address zero.
-            if ((nint)layer->Name == (nint)0)
+            if (layer->Name == null)
                 layerName = "Unnamed";
             else
                 layerName = Marshal.PtrToStringAnsi((IntPtr)layer->Name);
